@@ -712,7 +712,7 @@ namespace Allaria
 				int res = DebugMorphoMatch(pgmname, text.Substring(ipos), grm, out lengths, out inputs, out outputs, out nodes);
 				if (res == 0)
 				{
-					res = DebugMorphoMatch(pgmname, text.Substring(ipos), grm, out lengths, out inputs, out outputs, out nodes);
+					res = FailureDebugMorphoMatch(pgmname, text.Substring(ipos), grm, out lengths, out inputs, out outputs, out nodes);
 					// A negative count tells FailureDebugMorphoMatch that these paths failed; it
 					// then records them but does not extend them.
 					res = -1 * res;
