@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Allaria
 {
@@ -144,7 +145,8 @@ namespace Allaria
 		private static string Span(Ntext text, int tu, int begin, int end)
 		{
 			int address = text.mft.tuAddresses[tu];
-			return text.buffer.Substring(address + begin / 100, end / 100 - begin / 100).Trim();
+			string span = text.buffer.Substring(address + begin / 100, end / 100 - begin / 100).Trim();
+			return text.XmlNodes == null ? span : Regex.Replace(span, "<[^>]*>", "");
 		}
 
 		private static int Locate(Engine engine, ArrayList args, string mode, int limit, bool lexemes, string xmltag)
