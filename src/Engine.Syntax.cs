@@ -367,7 +367,7 @@ namespace Allaria
 		}
 
 		// the values of $NAME<op>: the text, or what ComputeDerivations gives on each lexeme;
-		// null with a message when an operator cannot be computed
+		// null, the message logged, when an operator cannot be computed
 		private ArrayList VariableValues(string name, string op, string text, ArrayList lexemes, out string errmessage)
 		{
 			errmessage = null;
@@ -382,7 +382,12 @@ namespace Allaria
 				Language lan1;
 				ArrayList res = ComputeDerivations(op, lex, out lan1, out errmessage);
 				if (res == null)
+				{
+					// ComputeDerivations logs the values missing from a target language itself
+					if (!errmessage.StartsWith("Cannot find "))
+						ConsoleLog.WriteLog(errmessage);
 					return null;
+				}
 				foreach (string r in res)
 					if (!values.Contains(r))
 						values.Add(r);
@@ -390,6 +395,7 @@ namespace Allaria
 			if (values.Count == 0)
 			{
 				errmessage = "Cannot compute $" + name + op + " for '" + text + "'";
+				ConsoleLog.WriteLog(errmessage);
 				return null;
 			}
 			return values;
@@ -412,10 +418,7 @@ namespace Allaria
 					return null;
 				ArrayList values = VariableValues(m.Groups["name"].Value, m.Groups["op"].Value, value, lexemes, out errmessage);
 				if (values == null)
-				{
-					ConsoleLog.WriteLog(errmessage);
 					return new string[0];
-				}
 				labels = Combine(labels, label.Substring(last, m.Index - last), values);
 				last = m.Index + m.Length;
 			}
@@ -496,10 +499,7 @@ namespace Allaria
 						Capture(m.Groups["name"].Value, line, positions, variables, out text, out lexemes);
 						ArrayList values = VariableValues(m.Groups["name"].Value, m.Groups["op"].Value, text, lexemes, out errmessage);
 						if (values == null)
-						{
-							ConsoleLog.WriteLog(errmessage);
 							return false;
-						}
 						alternatives = Combine(alternatives, "", values);
 						i += m.Length;
 					}

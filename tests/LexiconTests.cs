@@ -51,7 +51,8 @@ namespace Allaria.Tests
 				"kind,kind,A+DRV=NESS", "kindness,kind,N",
 				"dark,dark,A+FLX=STOP+DRV=NESS:PL", "darkked,dark,A+PT+FLX=STOP+DRV=NESS:PL", "dark,dark,A+INF+FLX=STOP+DRV=NESS:PL",
 				"darknesss,dark,N+FLX=STOP+DRV=NESS:PL+p", "darkness,dark,N+FLX=STOP+DRV=NESS:PL+s",
-				"rot,rot,V+FLX=ROT", "raot,rot,V+X+FLX=ROT", "" }, forms.Split('\n'));
+				"rot,rot,V+FLX=ROT", "raot,rot,V+X+FLX=ROT",
+				"cat,cat,N+FLX=PL+Anim+FR=chat", "cats,cat,N+p+FLX=PL+Anim+FR=chat", "cat,cat,N+s+FLX=PL+Anim+FR=chat", "" }, forms.Split('\n'));
 		}
 
 		[Fact]
