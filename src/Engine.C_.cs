@@ -425,8 +425,8 @@ namespace Allaria
 									for ( int QR = 4 ; QR < v.Count; QR += 3 ) 
 									{
 										int PQ = ( int )v[ QR ];
-
-										bool LN = MoveBegAddressOufOfSpaces ( mytext.buffer , isXml , ref PQ );
+										tustart = PQ / 100 + mytext.mft.tuAddresses[ tuNumber ];
+										bool LN = MoveBegAddressOufOfSpaces ( mytext.buffer , isXml , ref tustart );
 										int newOffs = PQ;
 										if ( LN ) newOffs = (tustart - mytext.mft.tuAddresses[ tuNumber ]) * 100;
 										
