@@ -720,7 +720,7 @@ namespace Allaria
 					
 				if (res != 0)
 				{
-					for (int i = 0; i < res; i++)
+					for (int i = 0; i < Math.Abs(res); i++)
 					{
 						((ArrayList)inputs[i]).Insert(0, "");
 						((ArrayList)outputs[i]).Insert(0, olabel);
