@@ -59,6 +59,13 @@ namespace Allaria.Tests
 				Locate(grammar, "The man saw THE red tape Table.", "-mode", "A"));
 		}
 
+		// any lexeme, compounds too, but no unknown word (saw, tape)
+		[Fact]
+		public void AluMatchesEveryLexeme()
+		{
+			Assert.Equal("1:0\tThe\tALU\n1:4\tman\tALU\n1:12\tred\tALU\n1:12\tred tape\tALU\n", Locate("Main = <ALU>/ALU ;", "The man saw red tape.", "-mode", "A"));
+		}
+
 		[Fact]
 		public void XmlTextIsSearchedInsideItsElementsOnly()
 		{
