@@ -425,6 +425,7 @@ namespace Allaria
 									for ( int QR = 4 ; QR < v.Count; QR += 3 ) 
 									{
 										int PQ = ( int )v[ QR ];
+
 										tustart = PQ / 100 + mytext.mft.tuAddresses[ tuNumber ];
 										bool LN = MoveBegAddressOufOfSpaces ( mytext.buffer , isXml , ref tustart );
 										int newOffs = PQ;

@@ -260,15 +260,8 @@ namespace Allaria
 		internal bool MoveBegAddressOufOfSpaces(string buffer, bool isXml, ref int address)
 		{
 			int start = address;
-			while (address >= 0 && address < buffer.Length)
-			{
-				if (char.IsWhiteSpace(buffer[address]))
-					address++;
-				else if (isXml && buffer[address] == '<' && buffer.IndexOf('>', address) != -1)
-					address = buffer.IndexOf('>', address) + 1;
-				else
-					break;
-			}
+			if (address >= 0)
+				Grammar.SkipSpaces(buffer, ref address, isXml);
 			return address != start;
 		}
 
@@ -307,14 +300,7 @@ namespace Allaria
 				int from, to;
 				if (!FindVariable(m.Groups["name"].Value, inputs, out from, out to))
 					return m.Value;
-				StringBuilder sb = new StringBuilder();
-				for (int i = from + 1; i < to; i++)
-				{
-					string s = inputs[i] as string;
-					if (s != null && !s.StartsWith("$(") && s != "$)")
-						sb.Append(s);
-				}
-				return sb.ToString();
+				return Grammar.ComputeInput(inputs.GetRange(from + 1, to - from - 1)).ToString();
 			});
 		}
 
@@ -358,8 +344,9 @@ namespace Allaria
 				string lex = variables[i] as string;
 				if (lex == null || lex.StartsWith("$"))
 					continue;
-				if (lex.EndsWith(",WF") && LookupAllSDics(lex.Substring(0, lex.Length - 3)).Count > 0)
-					lexemes.AddRange(LookupAllSDics(lex.Substring(0, lex.Length - 3)));
+				ArrayList lines = lex.EndsWith(",WF") ? LookupAllSDics(lex.Substring(0, lex.Length - 3)) : null;
+				if (lines != null && lines.Count > 0)
+					lexemes.AddRange(lines);
 				else
 					lexemes.Add(lex);
 			}
@@ -461,13 +448,12 @@ namespace Allaria
 				{
 					int close = s[i] == '<' ? ClosingBracket(s, i) : -1;
 					Match m = variablePattern.Match(s, i);
-					string arg, lemma, category, op;
+					string arg, lemma, category, op, text;
 					string[] feats;
 					bool negation;
+					ArrayList lexemes;
 					if (close != -1 && Dictionary.ParseLexicalConstraint(s.Substring(i, close - i + 1), out arg, out lemma, out category, out feats, out op, out negation) && arg.StartsWith("$"))
 					{
-						string text;
-						ArrayList lexemes;
 						if (!Capture(arg.Substring(1), line, positions, variables, out text, out lexemes))
 						{
 							errmessage = "Variable " + arg + " is not defined";
@@ -492,11 +478,8 @@ namespace Allaria
 						alternatives = Combine(alternatives, "", kept);
 						i = close + 1;
 					}
-					else if (m.Success && m.Index == i && FindVariableOf(m.Groups["name"].Value, variables))
+					else if (m.Success && m.Index == i && Capture(m.Groups["name"].Value, line, positions, variables, out text, out lexemes))
 					{
-						string text;
-						ArrayList lexemes;
-						Capture(m.Groups["name"].Value, line, positions, variables, out text, out lexemes);
 						ArrayList values = VariableValues(m.Groups["name"].Value, m.Groups["op"].Value, text, lexemes, out errmessage);
 						if (values == null)
 							return false;
@@ -522,12 +505,6 @@ namespace Allaria
 				outputs = newoutputs;
 			}
 			return true;
-		}
-
-		private static bool FindVariableOf(string name, ArrayList variables)
-		{
-			int from, to;
-			return FindVariable(name, variables, out from, out to);
 		}
 
 		// features as MatchLexeme reads them: +f

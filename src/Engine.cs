@@ -170,24 +170,25 @@ namespace Allaria
 			return res;
 		}
 
-		// dictionary lines and morphological analyses of a simple word, as lines
-		internal ArrayList LookupAndAnalyzeSimpleNoComplex(string word)
+		// the lines of (line, length) pairs
+		internal static ArrayList Lines(ArrayList pairs)
 		{
 			ArrayList res = new ArrayList();
-			ArrayList pairs = LookupAllLexsAndMorphsForSimples(word, false, null, 0);
 			for (int i = 0; i < pairs.Count; i += 2)
 				res.Add(pairs[i]);
 			return res;
 		}
 
+		// dictionary lines and morphological analyses of a simple word, as lines
+		internal ArrayList LookupAndAnalyzeSimpleNoComplex(string word)
+		{
+			return Lines(LookupAllLexsAndMorphsForSimples(word, false, null, 0));
+		}
+
 		// the lines of every entry, simple or compound, that begins the word
 		internal ArrayList LookupAllCompoundsAndSimpleLexs(string word)
 		{
-			ArrayList res = new ArrayList();
-			ArrayList pairs = LookupAllLexsForCompoundsDontFilterSimpleWords(0, word);
-			for (int i = 0; i < pairs.Count; i += 2)
-				res.Add(pairs[i]);
-			return res;
+			return Lines(LookupAllLexsForCompoundsDontFilterSimpleWords(0, word));
 		}
 
 		/// <summary>
@@ -346,9 +347,10 @@ namespace Allaria
 						cpos++;
 						continue;
 					}
-					if (text.XmlNodes != null && line[cpos] == '<' && line.IndexOf('>', cpos) != -1)
+					int tagend = text.XmlNodes != null && line[cpos] == '<' ? line.IndexOf('>', cpos) : -1;
+					if (tagend != -1)
 					{
-						string tag = line.Substring(cpos + 1, line.IndexOf('>', cpos) - cpos - 1);
+						string tag = line.Substring(cpos + 1, tagend - cpos - 1);
 						if (tag.StartsWith("/"))
 						{
 							if (elements.Count > 0)
@@ -356,7 +358,7 @@ namespace Allaria
 						}
 						else if (!tag.EndsWith("/"))
 							elements.Add("<" + tag.Split(' ')[0] + ">");
-						cpos = line.IndexOf('>', cpos) + 1;
+						cpos = tagend + 1;
 						continue;
 					}
 					string token = FirstToken(line, cpos);

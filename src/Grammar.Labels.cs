@@ -268,7 +268,7 @@ namespace Allaria
 		}
 
 		// moves chpos past white space and, in an XML text, past tags
-		internal void SkipSpaces(string text, ref int chpos, bool xmltext)
+		internal static void SkipSpaces(string text, ref int chpos, bool xmltext)
 		{
 			while (chpos < text.Length)
 			{

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Text;
 
 namespace Allaria
 {
@@ -56,13 +55,7 @@ namespace Allaria
 				return null;
 			}
 			Grammar grammar = new Grammar(lan, type);
-			ArrayList lines = new ArrayList();
-			foreach (string line in File.ReadAllLines(path, Encoding.UTF8))
-			{
-				string l = line.Trim();
-				if (l != "" && l[0] != '#')
-					lines.Add(l);
-			}
+			ArrayList lines = Engine.ReadLines(path);
 			bool graphical = false;
 			foreach (string l in lines)
 				graphical |= l.StartsWith("GRAPH ");

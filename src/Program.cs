@@ -87,8 +87,8 @@ namespace Allaria
 			{
 				ArrayList pairs = engine.LookupAllLexsAndMorphsForSimples(word, false, word, 0);
 				engine.FilterNonWords(pairs);
-				for (int i = 0; i < pairs.Count; i += 2)
-					Console.WriteLine(pairs[i]);
+				foreach (string line in Engine.Lines(pairs))
+					Console.WriteLine(line);
 			}
 			return 0;
 		}
@@ -100,11 +100,7 @@ namespace Allaria
 					Console.WriteLine(line);
 			foreach (string word in words)
 			{
-				ArrayList pairs = engine.LookupAllLexsAndMorphsForSimples(word, false, word, 0);
-				ArrayList lines = new ArrayList();
-				for (int i = 0; i < pairs.Count; i += 2)
-					lines.Add(pairs[i]);
-				ArrayList forms = engine.InflectSolutions(lines);
+				ArrayList forms = engine.InflectSolutions(Engine.Lines(engine.LookupAllLexsAndMorphsForSimples(word, false, word, 0)));
 				for (int i = 0; i < forms.Count; i += 2)
 					Console.WriteLine(forms[i] + "\t" + forms[i + 1]);
 			}
