@@ -449,7 +449,7 @@ namespace Allaria
 											if ( wtu > tuNumber ) break;
 
 											if ( LM == j ) continue;
-											int bzz = sols.GetBegAddress( LM ) + mytext.mft.tuAddresses[ wtu ];
+											int bzz = sols.GetBegAddress( LM );
 											if ( bzz < startpos ) continue;
 											if ( bzz > startpos ) break;
 											if ( sols.GetLength ( LM ) + bzz != QP ) 

@@ -325,12 +325,11 @@ namespace Allaria
 
 		/// <summary>
 		/// Each :name transition is replaced by a copy of sub's states, entered and left on
-		/// &lt;E&gt;, the call's output on the way in.
+		/// &lt;E&gt;, the call's output on the way in; with no sub (no such graph), the call
+		/// matches nothing and is removed.
 		/// </summary>
 		internal void replaceRecursiveCall(string name, Gram sub)
 		{
-			if (sub == null)
-				return;
 			int nbstates = States.Count;
 			for (int s = 0; s < nbstates; s++)
 			{
@@ -340,6 +339,12 @@ namespace Allaria
 					int lbl = (int)st.IdLabels[i];
 					if ((string)VocabIn[lbl] != ":" + name)
 						continue;
+					if (sub == null)
+					{
+						st.Dests.RemoveAt(i);
+						st.IdLabels.RemoveAt(i--);
+						continue;
+					}
 					int dst = (int)st.Dests[i];
 					int offset = States.Count;
 					foreach (State subst in sub.States)

@@ -82,10 +82,13 @@ namespace Allaria {
                     // An output with no comma carries only information. It is prefixed with the
                     // matched text and the input, giving text,input,output.
                     if (commas == 0) {
-                        sol = text.Substring(0, len) + ',' + inp.ToString() + ',' + output.ToString();
+                        sol = (len > text.Length ? currentline.Substring(cpos, len) : text.Substring(0, len)) + ',' + inp.ToString() + ',' + output.ToString();
                     }
                     else {
                         sol = inp.ToString() + ',' + output.ToString();
+                    }
+                    if (len > text.Length) {
+                        res.Add(len);
                     }
                     res.Add(sol);
                 }
@@ -1178,6 +1181,7 @@ namespace Allaria {
                 features = RemoveUnamb(features);
             }
             ArrayList sols2 = new ArrayList();
+            ArrayList lensults2 = new ArrayList();
             for (int i = 0; i < nbMatches; i++) {
                 int pos = (int)sols[i];
                 // Annotation ids past the end of the list, or pointing at a removed (null) slot,
@@ -1190,10 +1194,10 @@ namespace Allaria {
                     continue;
                 }
                 sols2.Add(entry);
+                lensults2.Add(lensults[i]);
             }
-            // FilterLexemes removes items from sols2 and from this copy at the same index, so the
+            // FilterLexemes removes items from sols2 and from lensults2 at the same index, so the
             // caller's lensults is left unchanged.
-            ArrayList lensults2 = (ArrayList)lensults.Clone();
             if (nbMatches > 0) {
                 FilterLexemes(ref sols2, ref lensults2, lemma, category, features, false);
             }

@@ -97,7 +97,7 @@ namespace Allaria {
 									break;
 								}
 							}
-							if( alreadythere ) continue;
+							if( alreadythere ) goto nextstep;
 						}
 						ArrayList newinputs = new ArrayList();
 						newinputs.Add(chpos*100);
@@ -161,10 +161,6 @@ namespace Allaria {
 										solvariables.Add(ntrace.Variables);
 										soloutputs.Add(ntrace.Outputs);
 									}
-									// The continue skips the label transitions of the current
-									// state, so once the word form has been recorded on a
-									// terminal, this trace is not extended through labels.
-									continue;
 								} else if( topcall && typeofmatch==MatchType.LONGEST ) {
 									if( matchlength > (int)sollengths[0] ) {
 										sollengths[0] = matchlength;  
@@ -185,7 +181,6 @@ namespace Allaria {
 										solvariables.Add(ntrace.Variables);
 										soloutputs.Add(ntrace.Outputs);
 									}
-									continue;
 								} else if( !this.alreadythere(sollengths, matchlength, solpositions, ntrace.Inputs, solvariables, ntrace.Variables, soloutputs, ntrace.Outputs) ) {
 									sollengths.Add(matchlength);  
 									solpositions.Add(ntrace.Inputs);

@@ -403,7 +403,7 @@ namespace Allaria
 				{
 					// A backslash and the character after it are copied as they are, so an escaped
 					// '$' does not start a variable.
-					if (s[i] == '\\')
+					if (s[i] == '\\' && i + 1 < s.Length)
 					{
 						osb.Append(s[i]);
 						osb.Append(s[i + 1]);
@@ -545,7 +545,7 @@ namespace Allaria
 						if (graphtocompile != null && graphtocompile.Name == ilabel.Substring(1))
 							break;
 					}
-					if (graphtocompile != null)
+					if (graphtocompile != null && graphtocompile.Name == ilabel.Substring(1))
 					{
 						ArrayList gvocab = new ArrayList();
 						gvocab.Add("<E>");
@@ -612,7 +612,7 @@ namespace Allaria
 						if (graphtocompile != null && graphtocompile.Name == pgmname)
 							break;
 					}
-					if (graphtocompile != null)
+					if (graphtocompile != null && graphtocompile.Name == pgmname)
 					{
 						ArrayList gvocab = new ArrayList();
 						gvocab.Add("<E>");
@@ -691,7 +691,7 @@ namespace Allaria
 						if (graphtocompile != null && graphtocompile.Name == pgmname)
 							break;
 					}
-					if (graphtocompile != null)
+					if (graphtocompile != null && graphtocompile.Name == pgmname)
 					{
 						ArrayList gvocab = new ArrayList();
 						gvocab.Add("<E>");

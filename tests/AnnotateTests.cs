@@ -44,6 +44,10 @@ namespace Allaria.Tests
 			string zero = "GRAPH Main\n0 : 2\n2 the : 3\n3 <E>/<N> : 4\n4 <N> : 1";
 			Assert.Equal("1:8-10\tis\tis,SYNTAX,VP\n", Run.Program("annotate", "en", Grammar(zero), Grammar(Vp) + ":1", "-text", Run.File("t.txt", text)));
 			Assert.Equal("1:4-7\tcan\tcan,SYNTAX,VP\n1:8-10\tis\tis,SYNTAX,VP\n", Run.Program("annotate", "en", Grammar(Vp), "-text", Run.File("t.txt", text)));
+			// another solution that ends where <N> stands keeps them, in any unit
+			string shared = "GRAPH Main\n0 : 2 5\n2 the : 3\n3 <E>/<N> : 4\n4 <N> : 1\n5 <E>/<X : 6\n6 the/> : 1";
+			Assert.Equal("2:0-3\tThe\tThe,SYNTAX,X\n2:4-7\tcan\tcan,SYNTAX,VP\n2:8-10\tis\tis,SYNTAX,VP\n",
+				Run.Program("annotate", "en", Grammar(shared) + ":0:A", Grammar(Vp) + ":1", "-text", Run.File("t.txt", "A man.\nThe can is red.")));
 		}
 
 		// the tag is the annotation count then the number of pieces: a corpus counts the

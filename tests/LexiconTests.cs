@@ -32,6 +32,21 @@ namespace Allaria.Tests
 			Assert.DoesNotContain("<E>/$S,N", main.Vocab.ToArray());
 		}
 
+		// yy.mor (textual) and yz.mor (graphical) call a graph that no rule defines
+		[Fact]
+		public void CallToAnUndefinedGraphMatchesNothing()
+		{
+			Assert.Equal("red,red,A\nblue,blue,A\n", Run.Program("analyze", "yy", "res", "red", "blue", "-res", Run.Data("")));
+			Assert.Equal("failure: Main 0\t\n", Run.Program("debug", "yy", Run.Data("yy/yy.mor"), "res", "-res", Run.Data("")));
+		}
+
+		// vi.mor reads on past the word, into the rest of the line
+		[Fact]
+		public void MorphologyMatchesOnTheRestOfTheLineInVietnamese()
+		{
+			Assert.Equal("1:0\txin chao\t{xin chao,xin chao,INTJ}\n", Run.Program("locate", "vi", Run.File("g.syn", "Main = <INTJ> ;"), Run.File("t.txt", "xin chao ban."), "-lexemes", "-res", Run.Data("")));
+		}
+
 		[Fact]
 		public void NonWordIsOnlyABase()
 		{
