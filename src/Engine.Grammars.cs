@@ -18,7 +18,7 @@ namespace Allaria
 		{
 			errmessage = null;
 
-    		ArrayList tmpAnnotations = new ArrayList();
+    		ArrayList recursivecalls = new ArrayList();
 			TheSolutions finalans = null;
 			thereisunamb=false;
 			bool stop = false;
@@ -26,17 +26,17 @@ namespace Allaria
 			string input;
 
 			// start by getting the Main graph
-			Gram ggg = ( Gram )grammar.Grams [ "Main" ] ;
+			Gram maingram = ( Gram )grammar.Grams [ "Main" ] ;
 
-			if ( ggg == null ) return null ; // not sure what to do but should never happen!
+			if ( maingram == null ) return null ; // not sure what to do but should never happen!
 
-			MatchType cm1;
+			MatchType typeofmatch;
             // 'A' and 'X' both mean ALL. Any other letter makes the method return null before any
             // text unit is scanned.
-            if ( cm == 'A' ) cm1 = MatchType.ALL ;
-            else if ( cm == 'S' ) cm1 = MatchType.SHORTEST ;
-            else if ( cm == 'L' ) cm1 = MatchType.LONGEST ;
-            else if ( cm == 'X' ) cm1 = MatchType.ALL ;
+            if ( cm == 'A' ) typeofmatch = MatchType.ALL ;
+            else if ( cm == 'S' ) typeofmatch = MatchType.SHORTEST ;
+            else if ( cm == 'L' ) typeofmatch = MatchType.LONGEST ;
+            else if ( cm == 'X' ) typeofmatch = MatchType.ALL ;
             else return null;
 
 			// Resets the per-unit state of the index before a new pass over all text units.
@@ -104,77 +104,75 @@ namespace Allaria
 						{
 							// FIRSTS mode: for all symbols (except START) mark the input vector if 
 							// the first input symbol can statr this symbol 
-							if ( isAnFst && ggg.GFirsts != null && ggg.GFirsts[0] != null )
+							if ( isAnFst && maingram.GFirsts != null && maingram.GFirsts[0] != null )
 							{
 								// The first-symbol test is a quick filter. When the token cannot
 								// begin the Main graph, the costly SyntaxMatch call is skipped,
 								// and the avoidance count is kept for profiling.
-								if ( !((GrammarFirst )ggg.GFirsts[0]).Match ( input , offsetZero ) )
+								if ( !((GrammarFirst )maingram.GFirsts[0]).Match ( input , offsetZero ) )
 								{
 									grammar.profnbofavoidances++;
 									break;
 								}
 							}
 							// here's the real stuff: try to parse from this location
-							ArrayList sumresults , tmpSynSuffix , solOUT  , makeNoSpace;
+							ArrayList lengths , positions , outputs  , variables;
 							// Matching always runs in ALL mode here. The cm setting is applied
 							// afterwards by KeepLongest or KeepShortest.
-							int beginsol = grammar.SyntaxMatch( CurrentLine ,  newbeg ,  num ,   text.mft , annotations , ggg , isAnFst , out sumresults , out tmpSynSuffix , out makeNoSpace ,out solOUT , MatchType.ALL , true , text.XmlNodes != null , tmpAnnotations );
+							int nbmatches = grammar.SyntaxMatch( CurrentLine ,  newbeg ,  num ,   text.mft , annotations , maingram , isAnFst , out lengths , out positions , out variables ,out outputs , MatchType.ALL , true , text.XmlNodes != null , recursivecalls );
 
                             // FILTER THOSE OCCURRENCES THAT DO NOT CORRESPOND TO AT LEAST ONE COMPLETE 
 							// XREF IF enforcecompletexrefs IS SET.
-							if ( beginsol > 0 && enforcecompletexrefs ) beginsol=FilterXrefs(sumresults,tmpSynSuffix,makeNoSpace,solOUT);
+							if ( nbmatches > 0 && enforcecompletexrefs ) nbmatches=FilterXrefs(lengths,positions,variables,outputs);
 
 							bool excludeset;
 							int versus;
 
-							if ( beginsol > 0 )
+							if ( nbmatches > 0 )
 							{
-								ArrayList tmpSumresults = new ArrayList();
-								ArrayList tmpTmpSynSuffix = new ArrayList();
-								ArrayList tmpSolOUT = new ArrayList();
-								ArrayList tmpmakeNoSpace = new ArrayList();
+								ArrayList newpositions = new ArrayList();
+								ArrayList newoutputs = new ArrayList();
+								ArrayList newlengths = new ArrayList();
+								ArrayList newvariables = new ArrayList();
 
-								for ( int ires = 0 ; ires < sumresults.Count ; ires++ )
+								for ( int ires = 0 ; ires < lengths.Count ; ires++ )
 								{
-									ArrayList get = ( ArrayList )solOUT[ ires ];
+									ArrayList output = ( ArrayList )outputs[ ires ];
 									// Runs on each raw output before constraint processing, and
 									// each one gets its own fresh variable table (dsa) for that
 									// run.
-									DeleteONCE ( get );
-									int beginsol2 = newbeg + ( int )sumresults[ ires ] ; 
+									DeleteONCE ( output );
+									int end = newbeg + ( int )lengths[ ires ] ; 
 
-									ArrayList tmpSolOUT2;
+									ArrayList processedoutputs;
 									ArrayList dsa = new ArrayList ();
 									dsa.Add ( new Hashtable() );
-									if ( New_ProcessConstraints ( CurrentLine , text.mft , annotations , num , grammar , ( ArrayList )tmpSynSuffix[ ires ] , beginsol2 , ( ArrayList )makeNoSpace[ ires ] , newbeg , get , out tmpSolOUT2 , ref dsa , 0 , out errmessage ) ) 
+									if ( New_ProcessConstraints ( CurrentLine , text.mft , annotations , num , grammar , ( ArrayList )positions[ ires ] , end , ( ArrayList )variables[ ires ] , newbeg , output , out processedoutputs , ref dsa , 0 , out errmessage ) ) 
 									{
-										for ( int is2 = 0 ; is2 < tmpSolOUT2.Count ; is2++ )
+										for ( int is2 = 0 ; is2 < processedoutputs.Count ; is2++ )
 										{
-											get = ( ArrayList )tmpSolOUT2[ is2 ];
-											ProcessELCSFVariables ( get , "" );
-											DeleteAllLUsFromOutput ( get );
+											output = ( ArrayList )processedoutputs[ is2 ];
+											ProcessELCSFVariables ( output , "" );
+											DeleteAllLUsFromOutput ( output );
 
-											tmpSumresults.Add ( ( ArrayList )tmpSynSuffix [ ires ] );
-											tmpTmpSynSuffix.Add ( tmpSolOUT2[ is2 ] );
-											tmpSolOUT.Add ( sumresults[ ires ] );
-											tmpmakeNoSpace.Add ( makeNoSpace[ ires ] );
+											newpositions.Add ( ( ArrayList )positions [ ires ] );
+											newoutputs.Add ( processedoutputs[ is2 ] );
+											newlengths.Add ( lengths[ ires ] );
+											newvariables.Add ( variables[ ires ] );
 										}
 									}
 								}
 
-								// The rebuilt lists are assigned crosswise. tmpSumresults holds
-								// suffixes, tmpTmpSynSuffix holds the constraint outputs and
-								// tmpSolOUT holds the lengths, so each list ends up back under its
-								// usual name.
-								tmpSynSuffix = ( ArrayList )tmpSumresults.Clone ();
-								solOUT = ( ArrayList )tmpTmpSynSuffix.Clone();
-								sumresults = ( ArrayList )tmpSolOUT.Clone();
-								makeNoSpace = ( ArrayList )tmpmakeNoSpace.Clone();
+								// The solutions that passed the constraints, one per processed
+								// output, replace those that SyntaxMatch found.
+								positions = ( ArrayList )newpositions.Clone ();
+								outputs = ( ArrayList )newoutputs.Clone();
+								lengths = ( ArrayList )newlengths.Clone();
+								variables = ( ArrayList )newvariables.Clone();
 
 								// we must double check, to treat the case where 
 								// the solution was eliminated by constraints
-								beginsol = solOUT.Count;
+								nbmatches = outputs.Count;
 
 							} // end of if check for no solutions
 
@@ -183,50 +181,50 @@ namespace Allaria
 							versus = 0;
 
 							// filter those occurrences that correspond to an exclude condition
-							if ( beginsol > 0 ) beginsol = FilterExclude ( sumresults , tmpSynSuffix , makeNoSpace , solOUT , out excludeset , out versus );
+							if ( nbmatches > 0 ) nbmatches = FilterExclude ( lengths , positions , variables , outputs , out excludeset , out versus );
 							// filter those occurrences that correspond to inconsistent outputs: this is essential for non-Presco strategies
-							if ( beginsol > 0 ) beginsol = FilterInconsistentOnes ( sumresults , tmpSynSuffix , makeNoSpace , solOUT );
+							if ( nbmatches > 0 ) nbmatches = FilterInconsistentOnes ( lengths , positions , variables , outputs );
 							// filter those that are not unambiguus
-							if ( beginsol > 0 )  
+							if ( nbmatches > 0 )  
 							{
-								beginsol = FilterUnamb ( sumresults , tmpSynSuffix , makeNoSpace , solOUT , out thereisunamb , out versus );
+								nbmatches = FilterUnamb ( lengths , positions , variables , outputs , out thereisunamb , out versus );
 								if ( thereisunamb ) excludeset = true;
 							}
 							
-							if ( beginsol > 0 )
+							if ( nbmatches > 0 )
 							{
-								if ( cm1 == MatchType.LONGEST ) 
+								if ( typeofmatch == MatchType.LONGEST ) 
 								{
-									if ( beginsol > 1 ) beginsol = KeepLongest ( sumresults , tmpSynSuffix , makeNoSpace , solOUT );
+									if ( nbmatches > 1 ) nbmatches = KeepLongest ( lengths , positions , variables , outputs );
 									excludeset = true ;
-									versus = ( int )sumresults[ 0 ];
+									versus = ( int )lengths[ 0 ];
 								} 
-								else if ( cm1 == MatchType.SHORTEST ) 
+								else if ( typeofmatch == MatchType.SHORTEST ) 
 								{
-									if ( beginsol > 1 ) beginsol = KeepShortest ( sumresults , tmpSynSuffix , makeNoSpace , solOUT );
+									if ( nbmatches > 1 ) nbmatches = KeepShortest ( lengths , positions , variables , outputs );
 									excludeset = true ;
-									versus = ( int )sumresults[ 0 ];
+									versus = ( int )lengths[ 0 ];
 								}
 
-								for (  int isol = 0 ; !stop && isol < sumresults.Count ; isol++ )
+								for (  int isol = 0 ; !stop && isol < lengths.Count ; isol++ )
 								{
 									// A zero-length solution would never advance the scan
 									// position, so the whole parse gives up and returns null
 									// instead of looping.
-									if ( ( int )sumresults[ isol ] == 0d ) return null;
+									if ( ( int )lengths[ isol ] == 0d ) return null;
 									// When exclusion is on, the jump distance follows the length
 									// of the last solution kept.
-									if ( excludeset ) versus = ( int )sumresults[ isol ];
+									if ( excludeset ) versus = ( int )lengths[ isol ];
 									if ( finalans == null ) finalans = new TheSolutions();
 
-									ArrayList t = ( ArrayList )solOUT[ isol ];
+									ArrayList t = ( ArrayList )outputs[ isol ];
 									if ( keepLexemesInSolution ) 
 									{
-										ArrayList tt = MergeOutputWithLexemes ( t , ( ArrayList )makeNoSpace[ isol ] );
+										ArrayList tt = MergeOutputWithLexemes ( t , ( ArrayList )variables[ isol ] );
 										// Duplicates are checked only against solutions added for
 										// the current text unit, from index nbprevioussols onward.
-										if ( alreadythere (  finalans , nbprevioussols, num , newbeg , ( int )sumresults[ isol ] , ( ArrayList )tmpSynSuffix[ isol ] ,  tt ) )continue ;
-										finalans.AddASolution( num , newbeg , ( int )sumresults[ isol ] , ( ArrayList )tmpSynSuffix[ isol ] ,  tt );
+										if ( alreadythere (  finalans , nbprevioussols, num , newbeg , ( int )lengths[ isol ] , ( ArrayList )positions[ isol ] ,  tt ) )continue ;
+										finalans.AddASolution( num , newbeg , ( int )lengths[ isol ] , ( ArrayList )positions[ isol ] ,  tt );
 										nbsols++;
 										// The limit counts kept solutions and is exceeded at
 										// limitation + 1; -1 means there is no limit. Stopping
@@ -239,9 +237,9 @@ namespace Allaria
 									} 
 									else // we take it without the lexemes: merge the outputs that are the same with different lexemes
 									{
-										if ( !alreadythere (  finalans , nbprevioussols , num , newbeg , ( int )sumresults[ isol ] , ( ArrayList )tmpSynSuffix[ isol ] , t ) )
+										if ( !alreadythere (  finalans , nbprevioussols , num , newbeg , ( int )lengths[ isol ] , ( ArrayList )positions[ isol ] , t ) )
 										{
-											finalans.AddASolution( num , newbeg , ( int )sumresults[ isol ] , ( ArrayList )tmpSynSuffix[ isol ] ,  t );
+											finalans.AddASolution( num , newbeg , ( int )lengths[ isol ] , ( ArrayList )positions[ isol ] ,  t );
 											nbsols++;
 											if ( limitation != -1 && nbsols > limitation ) 
 											{
@@ -255,25 +253,25 @@ namespace Allaria
                             
 							if ( excludeset ) 
 							{
-								if ( beginsol > 0 && thereisunamb ) 
+								if ( nbmatches > 0 && thereisunamb ) 
 								{
 									// find the solution with the smallest number of lexical units and skip the amount of words in this solution
-									ArrayList al = ( ArrayList )solOUT[ 0 ];
-									int az = al.Count;
-									int verifoontu = 0;
-									for ( int bbb = 1 ; bbb < solOUT.Count ; bbb++ ) 
+									ArrayList solution = ( ArrayList )outputs[ 0 ];
+									int fewest = solution.Count;
+									int ifewest = 0;
+									for ( int i = 1 ; i < outputs.Count ; i++ ) 
 									{
-										al = ( ArrayList )solOUT[ bbb ];
-										if ( al.Count < az ) 
+										solution = ( ArrayList )outputs[ i ];
+										if ( solution.Count < fewest ) 
 										{
-											az = al.Count;
-											verifoontu = bbb;
+											fewest = solution.Count;
+											ifewest = i;
 										}
 									}
 									// Skips over the span of the solution with the fewest lexical
 									// units, so overlapping unambiguous matches beginning inside
 									// that span are not tried again.
-									newbeg += ( int )sumresults[ verifoontu ];
+									newbeg += ( int )lengths[ ifewest ];
 									// Dividing by 100 turns the hundredths position back into a
 									// character offset. If the jump reaches or passes the scan
 									// position, scanning goes on from there; otherwise the next
