@@ -376,17 +376,17 @@ namespace Allaria
 			// synGrms holds triples of (grammar, level, match-mode char). Levels run from 0 to 99
 			// in order, so the annotations made by lower levels are already present when
 			// higher-level grammars run.
-			for ( int nn = 0 ; nn < 100 ; nn++ ) 
+			for ( int level = 0 ; level < 100 ; level++ ) 
 			{
 				for ( int i = 0 ; i < this.synGrms.Count ; i += 3 ) 
 				{
 					Grammar grm = ( Grammar )this.synGrms[ i ];
-					if ( ( int )this.synGrms[ i + 1 ] == nn ) 
+					if ( ( int )this.synGrms[ i + 1 ] == level ) 
 					{
-						char cctype = ( char )this.synGrms[ i + 2 ] ;
+						char matchmode = ( char )this.synGrms[ i + 2 ] ;
 						string errmessage;
 						bool thereisunamb;
-						TheSolutions sols = this.New_SyntacticParsing( corpus , mytext , annotations , grm , true , cctype , -1 , false , true , out thereisunamb , out errmessage );
+						TheSolutions sols = this.New_SyntacticParsing( corpus , mytext , annotations , grm , true , matchmode , -1 , false , true , out thereisunamb , out errmessage );
 
 						if ( sols != null && sols.list.Count != 0 )
 						{
@@ -402,55 +402,55 @@ namespace Allaria
 								ArrayList input = (ArrayList  )sols.GetInput( j );
 								ArrayList output = ( ArrayList )sols.GetOutput( j );
 
-								ArrayList v = this.MergeIntoAnnotations(
+								ArrayList merged = this.MergeIntoAnnotations(
 									mytext.buffer , tuNumber ,
 									mytext.mft.tuAddresses[ tuNumber ] , 
 									tustart , tuend , input , output , false );
 
-								if ( v != null ) 
+								if ( merged != null ) 
 								{
-									int vv;
+									int nbannotations;
 									if ( corpus==null ) 
 									{
-										vv = mytext.annotations.Count;
+										nbannotations = mytext.annotations.Count;
 									} 
 									else 
 									{
-										vv = corpus.annotations.Count;
+										nbannotations = corpus.annotations.Count;
 									}
 
 									// if there are more than one XREF ANNOTATION WITH THE SAME SPAN then RESET THE AMBIGUITY BITS
-									for ( int QR = 4 ; QR < v.Count; QR += 3 ) 
+									for ( int k = 4 ; k < merged.Count; k += 3 ) 
 									{
-										int PQ = ( int )v[ QR ];
+										int begin = ( int )merged[ k ];
 
-										tustart = PQ / 100 + mytext.mft.tuAddresses[ tuNumber ];
-										bool LN = MoveBegAddressOufOfSpaces ( mytext.buffer , isXml , ref tustart );
-										int newOffs = PQ;
-										if ( LN ) newOffs = (tustart - mytext.mft.tuAddresses[ tuNumber ]) * 100;
+										tustart = begin / 100 + mytext.mft.tuAddresses[ tuNumber ];
+										bool moved = MoveBegAddressOufOfSpaces ( mytext.buffer , isXml , ref tustart );
+										int newOffs = begin;
+										if ( moved ) newOffs = (tustart - mytext.mft.tuAddresses[ tuNumber ]) * 100;
 										
-										string QQ = ( string )v[ QR + 1 ];
-										int QP = ( int )v[ QR + 2 ];
+										string info = ( string )merged[ k + 1 ];
+										int end = ( int )merged[ k + 2 ];
 
 										// Only zero-width annotations go through this ambiguity
 										// reset.
-										if ( PQ != QP ) continue;
+										if ( begin != end ) continue;
 										
 										int howmany = 1;
 
-										for ( int LM = 0 ; LM < sols.list.Count ; LM ++ ) 
+										for ( int other = 0 ; other < sols.list.Count ; other ++ ) 
 										{
-											int wtu = sols.GetTunb( LM );
-											if ( wtu < tuNumber ) continue;
+											int othertu = sols.GetTunb( other );
+											if ( othertu < tuNumber ) continue;
 											// Solutions are read as sorted by text unit and then
 											// by start, which lets the scan stop early.
-											if ( wtu > tuNumber ) break;
+											if ( othertu > tuNumber ) break;
 
-											if ( LM == j ) continue;
-											int bzz = sols.GetBegAddress( LM );
-											if ( bzz < startpos ) continue;
-											if ( bzz > startpos ) break;
-											if ( sols.GetLength ( LM ) + bzz != QP ) 
+											if ( other == j ) continue;
+											int otherbeg = sols.GetBegAddress( other );
+											if ( otherbeg < startpos ) continue;
+											if ( otherbeg > startpos ) break;
+											if ( sols.GetLength ( other ) + otherbeg != end ) 
 											{
 												continue;
 											}
@@ -462,39 +462,39 @@ namespace Allaria
 										// span.
 										if ( howmany != 1 ) continue;
 										
-										bool az;
-										int dvc = mytext.mft.FilterTransitions ( annotations , tuNumber , newOffs , QQ , out az );
+										bool xrefs;
+										int nbremoved = mytext.mft.FilterTransitions ( annotations , tuNumber , newOffs , info , out xrefs );
 										
 										// Removing transitions may leave unreachable ones behind,
 										// so orphans are cleaned up, and inconsistent XREFs are
 										// dropped when asked for.
-										if ( dvc > 0 ) dvc += mytext.mft.RemoveOrphans ( tuNumber );
-										if ( az ) dvc += mytext.mft.FilterInconsistentXrefs ( annotations , tuNumber );
+										if ( nbremoved > 0 ) nbremoved += mytext.mft.RemoveOrphans ( tuNumber );
+										if ( xrefs ) nbremoved += mytext.mft.FilterInconsistentXrefs ( annotations , tuNumber );
 									}
 
 									// exhaustively count the number of XREF annots
-									int noxrefs = 0;
-									for ( int xx = 4 ; xx < v.Count; xx += 3 ) 
+									int nbxrefs = 0;
+									for ( int k = 4 ; k < merged.Count; k += 3 ) 
 									{
-										string s = ( string )v[ xx + 1 ] ;
-										if ( s!=null && s.IndexOf( "XREF" )!=-1 ) noxrefs++;
+										string s = ( string )merged[ k + 1 ] ;
+										if ( s!=null && s.IndexOf( "XREF" )!=-1 ) nbxrefs++;
 									}
 
-									for ( int bv = 4 ; bv < v.Count; bv += 3 ) 
+									for ( int k = 4 ; k < merged.Count; k += 3 ) 
 									{
-										int baseb2 = ( int )v[ bv ];
-										tustart = baseb2 / 100 + mytext.mft.tuAddresses[ tuNumber ];
+										int begin = ( int )merged[ k ];
+										tustart = begin / 100 + mytext.mft.tuAddresses[ tuNumber ];
 
-										bool fd = MoveBegAddressOufOfSpaces ( mytext.buffer , isXml , ref tustart );
-										int offstart = baseb2;
-										if ( fd ) offstart = (tustart - mytext.mft.tuAddresses[ tuNumber ]) * 100;
+										bool moved = MoveBegAddressOufOfSpaces ( mytext.buffer , isXml , ref tustart );
+										int offstart = begin;
+										if ( moved ) offstart = (tustart - mytext.mft.tuAddresses[ tuNumber ]) * 100;
 										
-										string baseinfos = ( string )v[ bv + 1 ] ;
-										int baseb3 = ( int )v[ bv + 2 ] ;
-										tuend = baseb3 / 100 + mytext.mft.tuAddresses[ tuNumber ] ;
+										string baseinfos = ( string )merged[ k + 1 ] ;
+										int end = ( int )merged[ k + 2 ] ;
+										tuend = end / 100 + mytext.mft.tuAddresses[ tuNumber ] ;
 
 										// Empty or reversed spans are not annotated.
-										if ( baseb2 < baseb3  ) 
+										if ( begin < end  ) 
 										{
 											string current = Dictionary.CleanupText( mytext.buffer.Substring( tustart , tuend - tustart ) , isXml );
 
@@ -505,7 +505,7 @@ namespace Allaria
 												// number of XREFs. For example, with 12 annotations
 												// and 2 XREFs the tag is XREF=12.2, which links the
 												// pieces together.
-												baseinfos = baseinfos.Replace ( "XREF" , "XREF=" + vv.ToString () + "." + noxrefs.ToString() );
+												baseinfos = baseinfos.Replace ( "XREF" , "XREF=" + nbannotations.ToString () + "." + nbxrefs.ToString() );
 											}
 
 											// Takes off the outer angle brackets and keeps nested
@@ -513,17 +513,17 @@ namespace Allaria
 											if ( baseinfos.Length > 0 && baseinfos[ 0 ] == '<' ) 
 											{
 												StringBuilder newbaseinfos = new StringBuilder();
-												int ss = 1;
-												for ( int tt = 1 ; tt < baseinfos.Length ; tt++ ) 
+												int depth = 1;
+												for ( int ichar = 1 ; ichar < baseinfos.Length ; ichar++ ) 
 												{
-													if ( ss == 1 &&  baseinfos[ tt ] == '>' ) 
+													if ( depth == 1 &&  baseinfos[ ichar ] == '>' ) 
 													{
-														ss--;
+														depth--;
 														continue;
 													}
-													if ( baseinfos[ tt ] == '<' ) ss++;
-													if ( baseinfos[ tt ] == '>' ) ss--;
-													newbaseinfos.Append ( baseinfos[ tt ] );
+													if ( baseinfos[ ichar ] == '<' ) depth++;
+													if ( baseinfos[ ichar ] == '>' ) depth--;
+													newbaseinfos.Append ( baseinfos[ ichar ] );
 												}
 												baseinfos = newbaseinfos.ToString();
 											}
@@ -536,11 +536,11 @@ namespace Allaria
 											{
 												if ( current == "" ) 
 												{
-													AddSyntax ( annotations , hPhrasesC , mytext.hPhrases , baseinfos , mytext.mft , tuNumber , offstart , baseb3 , false );
+													AddSyntax ( annotations , hPhrasesC , mytext.hPhrases , baseinfos , mytext.mft , tuNumber , offstart , end , false );
 												} 
 												else 
 												{
-													AddSyntax ( annotations , hPhrasesC , mytext.hPhrases , current + "," + baseinfos , mytext.mft , tuNumber , offstart , baseb3 , false );
+													AddSyntax ( annotations , hPhrasesC , mytext.hPhrases , current + "," + baseinfos , mytext.mft , tuNumber , offstart , end , false );
 												}
 											} 
 											else // it's an nbJ element
@@ -548,11 +548,11 @@ namespace Allaria
 												string myentry,mylemma,mycategory;
 												if ( Dictionary.ParseDELAF ( current + ",SYNTAX," + baseinfos , out myentry , out mylemma , out mycategory ) ) 
 												{
-													AddSyntax ( annotations , hPhrasesC , mytext.hPhrases , current + ",SYNTAX," + baseinfos , mytext.mft , tuNumber , offstart , baseb3 , false );
+													AddSyntax ( annotations , hPhrasesC , mytext.hPhrases , current + ",SYNTAX," + baseinfos , mytext.mft , tuNumber , offstart , end , false );
 												} 
 												else 
 												{
-													AddSyntax ( annotations , hPhrasesC , mytext.hPhrases , current + ",INVALIDLEXEME" , mytext.mft , tuNumber , offstart , baseb3 , false );
+													AddSyntax ( annotations , hPhrasesC , mytext.hPhrases , current + ",INVALIDLEXEME" , mytext.mft , tuNumber , offstart , end , false );
 												}
 											}
 										}
@@ -560,7 +560,7 @@ namespace Allaria
 								}
 							} // for each solution
 						} // got solutions?
-					} // synGrms[i+1]==nn
+					} // synGrms[i+1]==level
 				} // for each synGrm
 			} // for each circularity level
 
