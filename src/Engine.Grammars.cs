@@ -595,9 +595,9 @@ namespace Allaria
 			// strip off the syntactic and nonword tags which should not be sent to the inflector
 			string [] newfeats = Dictionary.GetRidOfInflectionalFeatures( alloriginalfeatures , this.prop_inf );
 
-			string catt = Dictionary.LookFor ( "INITIALCATEGORY" , alloriginalfeatures );
+			string initialcategory = Dictionary.LookFor ( "INITIALCATEGORY" , alloriginalfeatures );
 			// INITIALCATEGORY, when present, replaces the category for every form generated below.
-			if ( catt != null ) category = catt.Substring( "INITIALCATEGORY=".Length );
+			if ( initialcategory != null ) category = initialcategory.Substring( "INITIALCATEGORY=".Length );
 
 			string flx = Dictionary.LookFor ( "FLX" , newfeats );
 			string gramname=null ;
@@ -629,30 +629,30 @@ namespace Allaria
 			if ( drv == null ) return results;
 
 			// combine all features except NW
-			StringBuilder alltagswithoutdrvs = new StringBuilder();
-			foreach ( string s in newfeats ) { if ( s!="NW" ) alltagswithoutdrvs.Append ( "+" + s ); }
+			StringBuilder alltagswithoutnw = new StringBuilder();
+			foreach ( string s in newfeats ) { if ( s!="NW" ) alltagswithoutnw.Append ( "+" + s ); }
 
 			foreach ( string each in drv ) 
 			{
 
-				string derivationc,gdrvname;
+				string drvgramname,drvflxname;
 				string theDRVdef = each.Substring( "DRV=".Length );
 				int ps = theDRVdef.IndexOf ( ':' );
 				if ( ps == -1 ) 
 				{
-					derivationc = theDRVdef;
+					drvgramname = theDRVdef;
 					// A DRV given as "paradigm" with no ":" reuses the FLX paradigm, which may be
 					// null, to inflect the derived forms. "paradigm:flx" names that paradigm on
 					// purpose.
-					gdrvname = gramname;
+					drvflxname = gramname;
 				} 
 				else 
 				{
-					derivationc = theDRVdef.Substring( 0 , ps );
-					gdrvname = theDRVdef.Substring( ps + 1 );
+					drvgramname = theDRVdef.Substring( 0 , ps );
+					drvflxname = theDRVdef.Substring( ps + 1 );
 				}
 
-				Gram dg = ( Gram )this.paradigms[ derivationc ];
+				Gram dg = ( Gram )this.paradigms[ drvgramname ];
 				if ( dg != null ) 
 				{
 					if ( dg.VocabIn == null ) dg.PrepareForParsingNoDeterm();
@@ -663,64 +663,64 @@ namespace Allaria
 					dg.Inflect ( Lan, lemma , out names , out feats , paradigms, out errmes );
 					for ( int i = 0 ; i < names.Length ; i++ ) 
 					{
-						Gram stg;
+						Gram drvflxgram;
 
-						if ( gdrvname == null ) 
+						if ( drvflxname == null ) 
 						{
 							// no second GRAM defined: take the first name and first feature
-							string somejunk = names[ i ] + "," + lemma + ",";
+							string line = names[ i ] + "," + lemma + ",";
 							// Only one leading '+' is dropped, and only when something follows it,
 							// so that the feature string can sit right after the comma.
 							if ( feats[ i ].Length > 1 && feats[ i ][ 0 ] == '+' ) 
 							{
-								somejunk += feats[ i ].Substring( 1 );
+								line += feats[ i ].Substring( 1 );
 							} 
 							else 
 							{
-								somejunk += feats[ i ];
+								line += feats[ i ];
 							}
-							Dictionary.NormalizeLexicalEntry ( somejunk , this , ref results );
+							Dictionary.NormalizeLexicalEntry ( line , this , ref results );
 						} 
 						else 
 						{
-							stg = ( Gram )this.paradigms [ gdrvname ];
-							if ( stg == null ) 
+							drvflxgram = ( Gram )this.paradigms [ drvflxname ];
+							if ( drvflxgram == null ) 
 							{
 								// didn't find second paradigm: take the first name and all other features intact
-								string somejunk = names[ i ] + "," + lemma + ",";
+								string line = names[ i ] + "," + lemma + ",";
 								if ( feats[ i ].Length > 1 && feats[ i ][ 0 ] == '+' ) 
 								{
-									somejunk += feats[ i ].Substring( 1 );
+									line += feats[ i ].Substring( 1 );
 								} 
 								else 
 								{
-									somejunk += feats[ i ];
+									line += feats[ i ];
 								}
-								Dictionary.NormalizeLexicalEntry ( somejunk + CombineAllFeatures( newfeats ) , this , ref results );
+								Dictionary.NormalizeLexicalEntry ( line + CombineAllFeatures( newfeats ) , this , ref results );
 							} 
 							else // second paradigm found!
 							{
-								if ( stg.VocabIn == null ) stg.PrepareForParsingNoDeterm();
+								if ( drvflxgram.VocabIn == null ) drvflxgram.PrepareForParsingNoDeterm();
 
 								string[] newnames , newfeatss;
-								stg.Inflect ( Lan , names[ i ] , out newnames , out newfeatss , paradigms , out errmes );
+								drvflxgram.Inflect ( Lan , names[ i ] , out newnames , out newfeatss , paradigms , out errmes );
 								if ( newnames != null )
 								{
 									for ( int k = 0 ; k < newnames.Length ; k++ ) 
 									{
-										string somejunk = newnames[ k ] + "," + lemma + ",";
+										string line = newnames[ k ] + "," + lemma + ",";
 										if ( feats[ i ].Length > 1 && feats[ i ][ 0 ] == '+' ) 
 										{
-											somejunk += feats[ i ].Substring( 1 );
+											line += feats[ i ].Substring( 1 );
 										} 
 										else 
 										{
-											somejunk += feats[ i ];
+											line += feats[ i ];
 										}
 										// Derived forms that are inflected again get the original
 										// features, less NW, plus the second paradigm's features.
-										somejunk += alltagswithoutdrvs.ToString() + newfeatss[ k ];
-										Dictionary.NormalizeLexicalEntry ( somejunk , this , ref results );
+										line += alltagswithoutnw.ToString() + newfeatss[ k ];
+										Dictionary.NormalizeLexicalEntry ( line , this , ref results );
 									}
 								}
 							} // else ...
@@ -744,8 +744,8 @@ namespace Allaria
 
 			// prepare variables to filter similar ones
 
+			ArrayList alllemmas = new ArrayList ();
 			ArrayList allcats = new ArrayList ();
-			ArrayList allalec = new ArrayList ();
 			ArrayList allinflgram = new ArrayList ();
 
 			for ( int i = 0 ; i < sols.Count ; i++ )
@@ -761,23 +761,23 @@ namespace Allaria
 					if ( flx != null ) 
 					{
 						string gramname = flx.Substring( "FLX=".Length );
-						int good = -1 ;
+						int found = -1 ;
 
-						for ( int j = 0 ; j < allcats.Count ; j++ ) 
+						for ( int j = 0 ; j < alllemmas.Count ; j++ ) 
 						{
 							// Lemma, category and paradigm together are the key that makes each
 							// paradigm expand only once per lemma, even when many solutions share
 							// them.
-							if ( lemma == ( string )allcats[ j ] && category == ( string )allalec[ j ] && gramname == ( string )allinflgram[ j ] ) 
+							if ( lemma == ( string )alllemmas[ j ] && category == ( string )allcats[ j ] && gramname == ( string )allinflgram[ j ] ) 
 							{
-								good = j ;
+								found = j ;
 								break;
 							}
 						}
 
-						if ( good != -1 ) continue;
-						allcats.Add ( lemma );
-						allalec.Add ( category );
+						if ( found != -1 ) continue;
+						alllemmas.Add ( lemma );
+						allcats.Add ( category );
 						allinflgram.Add ( gramname );
 
 						if ( !paradigms.ContainsKey ( gramname ) ) continue;
@@ -814,32 +814,32 @@ namespace Allaria
 
 					foreach ( string each in drv ) 
 					{
-						string derivationc = null;
-						string gdrvname = null;
+						string drvgramname = null;
+						string drvflxname = null;
 
 						string theDRVdef = each.Substring( "DRV=".Length ) ;
 						int ps = theDRVdef.IndexOf ( ':' );
 						if ( ps == -1 ) 
 						{
-							derivationc = theDRVdef;
+							drvgramname = theDRVdef;
 							if ( flx != null ) 
 							{
-								gdrvname = flx.Substring( "FLX=".Length );
+								drvflxname = flx.Substring( "FLX=".Length );
 							} 
 							else 
 							{
-								gdrvname = null;
+								drvflxname = null;
 							}
 						} 
 						else 
 						{
-							derivationc = theDRVdef.Substring( 0 , ps );
-							gdrvname = theDRVdef.Substring( ps + 1 );
+							drvgramname = theDRVdef.Substring( 0 , ps );
+							drvflxname = theDRVdef.Substring( ps + 1 );
 						}
 
-						if ( !paradigms.ContainsKey ( derivationc ) ) continue;
+						if ( !paradigms.ContainsKey ( drvgramname ) ) continue;
 
-						Gram dg = ( Gram )this.paradigms[ derivationc ];
+						Gram dg = ( Gram )this.paradigms[ drvgramname ];
 						if ( dg == null ) continue;
 
 						if ( dg.VocabIn == null ) dg.PrepareForParsingNoDeterm();
@@ -866,20 +866,20 @@ namespace Allaria
 								finalfeats2 = feats2[ j ];
 							}
 
-							if ( gdrvname == null ) 
+							if ( drvflxname == null ) 
 							{
 								results.Add( names[ j ] );
 								results.Add( finalfeats2 );
 							} 
 							else 
 							{
-								Gram stg = ( Gram )this.paradigms [ gdrvname ];
-								if ( stg != null ) 
+								Gram drvflxgram = ( Gram )this.paradigms [ drvflxname ];
+								if ( drvflxgram != null ) 
 								{
-									if ( stg.VocabIn == null ) stg.PrepareForParsingNoDeterm();
+									if ( drvflxgram.VocabIn == null ) drvflxgram.PrepareForParsingNoDeterm();
 
 									string[] newnames, newfeatss;
-									stg.Inflect ( Lan , names[ j ] , out newnames , out newfeatss , paradigms , out errmes );
+									drvflxgram.Inflect ( Lan , names[ j ] , out newnames , out newfeatss , paradigms , out errmes );
 
 									if ( newnames == null || newnames.Length == 0 ) continue;
 
@@ -983,10 +983,10 @@ namespace Allaria
                     errmessage = "Cannot derive " + mylemma2;
                     return null;
                 }
-                foreach ( object junk in derived ) 
+                foreach ( object line in derived ) 
                 {
                     string[] somefeats;
-                    if ( Dictionary.ParseDELAF( ( string )junk , out myentry2 , out mylemma2 , out mycat2 , out somefeats ) && LexInfoMatchOperator( mycat2 , somefeats , op.Substring( 1 ) ) ) 
+                    if ( Dictionary.ParseDELAF( ( string )line , out myentry2 , out mylemma2 , out mycat2 , out somefeats ) && LexInfoMatchOperator( mycat2 , somefeats , op.Substring( 1 ) ) ) 
                     {
                         outputsOP.Add( myentry2 );
                     }
@@ -1000,31 +1000,31 @@ namespace Allaria
                 // The "$" operator has the form TYPE[$LANG][_FILTER]. The part after '_' filters
                 // the derived forms and the part after '$' picks a property of the target-language
                 // entry.
-                int ttt2 = op1.IndexOf ( '_' );
+                int iunderscore = op1.IndexOf ( '_' );
 
-                if ( ttt2 == -1 ) 
+                if ( iunderscore == -1 ) 
                 {
                     op2 = op1;
                     op3 = null;
                 } 
                 else 
                 {
-                    op2 = op1.Substring (0,ttt2);
-                    op3 = op1.Substring(ttt2 + 1);
+                    op2 = op1.Substring (0,iunderscore);
+                    op3 = op1.Substring(iunderscore + 1);
                 }
 
-                int ttt3 = op2.IndexOf( '$' );
+                int idollar = op2.IndexOf( '$' );
                 string atype, languageIsoName=null; 
 
-                if ( ttt3==-1 ) 
+                if ( idollar==-1 ) 
                 {
                     atype = op2; 
                     languageIsoName = null;
                 } 
                 else 
                 {
-                    atype = op2.Substring( 0 , ttt3 );
-                    languageIsoName = op2.Substring( ttt3 + 1 );
+                    atype = op2.Substring( 0 , idollar );
+                    languageIsoName = op2.Substring( idollar + 1 );
                 }
 
                 if (atype == "CAT") 
@@ -1092,19 +1092,19 @@ namespace Allaria
 
                 foreach ( string propdef in myaddfeats2 ) 
                 {
-                    string theproportycategory;
-                    string theprotpertyvalue;
-                    Dictionary.GetPropertyNameValue( propdef , out theproportycategory , out theprotpertyvalue );
-                    if ( atype == theproportycategory ) 
+                    string propertyname;
+                    string propertyvalue;
+                    Dictionary.GetPropertyNameValue( propdef , out propertyname , out propertyvalue );
+                    if ( atype == propertyname ) 
                     {
-                        els.Add( theprotpertyvalue );
+                        els.Add( propertyvalue );
                     }
                 }
                 // els is never null at this point, so an empty list of matches goes on to the
                 // lookups below.
                 if ( els == null ) return outputsOP;
 
-                if ( ttt2==-1 && ttt3==-1 ) 
+                if ( iunderscore==-1 && idollar==-1 ) 
                 {
                     // print all inherent properties
                     outputsOP.AddRange( els );
@@ -1188,12 +1188,12 @@ namespace Allaria
                                     {
                                         foreach ( string addfeature in myaddfeats2 ) 
                                         {
-                                            string theproportycategory;
-                                            string theprotpertyvalue;
-                                            Dictionary.GetPropertyNameValue( addfeature , out theproportycategory , out theprotpertyvalue );
-                                            if ( languageIsoName == theproportycategory ) 
+                                            string propertyname;
+                                            string propertyvalue;
+                                            Dictionary.GetPropertyNameValue( addfeature , out propertyname , out propertyvalue );
+                                            if ( languageIsoName == propertyname ) 
                                             {
-                                                outputs2.Add( theprotpertyvalue );
+                                                outputs2.Add( propertyvalue );
                                             }
                                         }
                                     }
@@ -1211,10 +1211,10 @@ namespace Allaria
                                     }
                                     else 
                                     {
-                                        foreach ( object junk2 in newres ) 
+                                        foreach ( object line in newres ) 
                                         {
                                             string[] somefeats;
-                                            if ( Dictionary.ParseDELAF( ( string )junk2 , out myentry2 , out mylemma2 , out mycat2 , out somefeats ) ) 
+                                            if ( Dictionary.ParseDELAF( ( string )line , out myentry2 , out mylemma2 , out mycat2 , out somefeats ) ) 
                                             {
                                                 if ( LexInfoMatchOperator( mycat2 , somefeats , op3 ) ) 
                                                 {
