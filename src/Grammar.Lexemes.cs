@@ -26,8 +26,8 @@ namespace Allaria {
             // For these languages, matching runs on the rest of the line from cpos instead of on
             // the single word, so a match can extend past text.
             if (engine.Lan.IsoName == "ar" || engine.Lan.IsoName == "he" || engine.Lan.IsoName == "fa" || engine.Lan.IsoName == "vi") {
-                string wordscarts = currentline.Substring(cpos);
-                nbmatches = MorphoMatch(wordscarts, maingram, true, out matchlengths, out matchoutputs, out matchvariables, recursivedepth);
+                string restofline = currentline.Substring(cpos);
+                nbmatches = MorphoMatch(restofline, maingram, true, out matchlengths, out matchoutputs, out matchvariables, recursivedepth);
             } else {
                 nbmatches = MorphoMatch(text, maingram, true, out matchlengths, out matchoutputs, out matchvariables, recursivedepth);
             }
@@ -1140,8 +1140,8 @@ namespace Allaria {
         /// </summary>
         private int matchlexeme(string lemma, string category, string[] features, string text, int cpos, int iposAfterSpaces, int tunb, Mft textmft, ArrayList annotations, out ArrayList lengths, out ArrayList inputs, out ArrayList variables) {
             lengths = null; inputs = null; variables = null;
-            ArrayList lensults, sols, s;
-            int nbMatches = textmft.GetAllLexIds(tunb, cpos, iposAfterSpaces, out sols, out lensults);
+            ArrayList sollengths, sols, s;
+            int nbMatches = textmft.GetAllLexIds(tunb, cpos, iposAfterSpaces, out sols, out sollengths);
             if (nbMatches == 0) {
                 if (category == "UNK") {
                     int i;
@@ -1181,7 +1181,7 @@ namespace Allaria {
                 features = RemoveUnamb(features);
             }
             ArrayList sols2 = new ArrayList();
-            ArrayList lensults2 = new ArrayList();
+            ArrayList sollengths2 = new ArrayList();
             for (int i = 0; i < nbMatches; i++) {
                 int pos = (int)sols[i];
                 // Annotation ids past the end of the list, or pointing at a removed (null) slot,
@@ -1194,12 +1194,12 @@ namespace Allaria {
                     continue;
                 }
                 sols2.Add(entry);
-                lensults2.Add(lensults[i]);
+                sollengths2.Add(sollengths[i]);
             }
-            // FilterLexemes removes items from sols2 and from lensults2 at the same index, so the
-            // caller's lensults is left unchanged.
+            // FilterLexemes removes items from sols2 and from sollengths2 at the same index, so the
+            // caller's sollengths is left unchanged.
             if (nbMatches > 0) {
-                FilterLexemes(ref sols2, ref lensults2, lemma, category, features, false);
+                FilterLexemes(ref sols2, ref sollengths2, lemma, category, features, false);
             }
             if (sols2 == null) {
                 return (0);
@@ -1214,7 +1214,7 @@ namespace Allaria {
                     inputs.Add(is2);
                     s = new ArrayList(); s.Add((string) sols2[i]);
                     variables.Add(s);
-                    lengths.Add((int)lensults2[i]);
+                    lengths.Add((int)sollengths2[i]);
                 }
             }
             return(sols2.Count);
