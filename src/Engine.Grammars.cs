@@ -425,7 +425,7 @@ namespace Allaria
 										int begin = ( int )merged[ k ];
 
 										tustart = begin / 100 + mytext.mft.tuAddresses[ tuNumber ];
-										bool moved = MoveBegAddressOufOfSpaces ( mytext.buffer , isXml , ref tustart );
+										bool moved = MoveBegAddressOutOfSpaces ( mytext.buffer , isXml , ref tustart );
 										int newOffs = begin;
 										if ( moved ) newOffs = (tustart - mytext.mft.tuAddresses[ tuNumber ]) * 100;
 										
@@ -485,7 +485,7 @@ namespace Allaria
 										int begin = ( int )merged[ k ];
 										tustart = begin / 100 + mytext.mft.tuAddresses[ tuNumber ];
 
-										bool moved = MoveBegAddressOufOfSpaces ( mytext.buffer , isXml , ref tustart );
+										bool moved = MoveBegAddressOutOfSpaces ( mytext.buffer , isXml , ref tustart );
 										int offstart = begin;
 										if ( moved ) offstart = (tustart - mytext.mft.tuAddresses[ tuNumber ]) * 100;
 										

@@ -257,7 +257,7 @@ namespace Allaria
 
 		// moves address past white space (and tags in XML), never past the buffer; true
 		// when it moved
-		internal bool MoveBegAddressOufOfSpaces(string buffer, bool isXml, ref int address)
+		internal bool MoveBegAddressOutOfSpaces(string buffer, bool isXml, ref int address)
 		{
 			int start = address;
 			if (address >= 0)
