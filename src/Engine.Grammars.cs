@@ -155,7 +155,7 @@ namespace Allaria
 											ProcessELCSFVariables ( output , "" );
 											DeleteAllLUsFromOutput ( output );
 
-											newpositions.Add ( ( ArrayList )positions [ ires ] );
+											newpositions.Add ( positions [ ires ] );
 											newoutputs.Add ( processedoutputs[ is2 ] );
 											newlengths.Add ( lengths[ ires ] );
 											newvariables.Add ( variables[ ires ] );
@@ -211,7 +211,7 @@ namespace Allaria
 									// A zero-length solution would never advance the scan
 									// position, so the whole parse gives up and returns null
 									// instead of looping.
-									if ( ( int )lengths[ isol ] == 0d ) return null;
+									if ( ( int )lengths[ isol ] == 0 ) return null;
 									// When exclusion is on, the jump distance follows the length
 									// of the last solution kept.
 									if ( excludeset ) versus = ( int )lengths[ isol ];
@@ -399,8 +399,8 @@ namespace Allaria
 								// offset is added.
 								int tustart = startpos / 100 + mytext.mft.tuAddresses[ tuNumber ];
 								int tuend = tustart + sols.GetLength( j ) / 100;
-								ArrayList input = (ArrayList  )sols.GetInput( j );
-								ArrayList output = ( ArrayList )sols.GetOutput( j );
+								ArrayList input = sols.GetInput( j );
+								ArrayList output = sols.GetOutput( j );
 
 								ArrayList merged = this.MergeIntoAnnotations(
 									mytext.buffer , tuNumber ,

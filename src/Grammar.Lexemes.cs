@@ -445,7 +445,7 @@ namespace Allaria {
         internal static ArrayList AddBracketsAround(ArrayList sols) {
             ArrayList res = new ArrayList();
             for (int i = 0; i < sols.Count; i++) {
-                res.Add("{" + (string)sols[i] + "}");
+                res.Add("{" + sols[i] + "}");
             }
             return res;
         }
@@ -632,7 +632,7 @@ namespace Allaria {
             ArrayList first = (ArrayList)exp[0];
             for (int i = 0; i < first.Count; i++) {
                 ArrayList newprefix = (ArrayList)prefix.Clone();
-                newprefix.Add((string)first[i]);
+                newprefix.Add(first[i]);
                 RecDefact(newprefix, exp.GetRange(1, exp.Count - 1), res);
             }
         }
@@ -1212,9 +1212,9 @@ namespace Allaria {
                     // Every solution records the same start position cpos as its input.
                     ArrayList is2 = new ArrayList(); is2.Add(cpos);
                     inputs.Add(is2);
-                    s = new ArrayList(); s.Add((string) sols2[i]);
+                    s = new ArrayList(); s.Add(sols2[i]);
                     variables.Add(s);
-                    lengths.Add((int)sollengths2[i]);
+                    lengths.Add(sollengths2[i]);
                 }
             }
             return(sols2.Count);

@@ -39,7 +39,7 @@ namespace Allaria {
 			// The search is depth first with an explicit stack. Every STrace carries its own
 			// copies of inputs, variables and outputs, so branches never share lists.
 			Stack stack = new Stack();
-			stack.Push( new Allaria.STrace( currentpos ) );
+			stack.Push( new STrace( currentpos ) );
 			while( stack.Count > 0 ) {
 				STrace trace = (STrace)stack.Pop();
 				State st = (State)grm.States[trace.Statenb];
@@ -58,14 +58,14 @@ namespace Allaria {
 				if( chpos > text.Length ) continue;
 				string s=null;
 				// characters and strings that can be matched as word forms
-				if( chpos<text.Length && Allaria.Language.IsLetter(text[chpos]) ) {    
+				if( chpos<text.Length && Language.IsLetter(text[chpos]) ) {    
                                     if( ILan.AsianTokenizer )
                                         s = text.Substring(chpos,1); 
                                     else {
                                     // if this is the second character of the input word, do not test string as a word
 				    if(chpos*100 < pos ) goto nextstep;
 			            int i=0;
-			            for(;chpos+i<text.Length && Allaria.Language.IsLetter(text[chpos+i]); i++);
+			            for(;chpos+i<text.Length && Language.IsLetter(text[chpos+i]); i++);
 			            s = text.Substring(chpos,i);
                                     }
 				}
@@ -83,7 +83,7 @@ namespace Allaria {
 				if( s!=null && (st.OnlyWordForms || (isAnFst && st.hWordForms.Count>0)) ) {
 					profnbofstatesonlyforms++;
 					if( st.hWordForms.Contains(s) ) {
-						Allaria.dstlbl pair = (Allaria.dstlbl)st.hWordForms[s];
+						dstlbl pair = (dstlbl)st.hWordForms[s];
 						int dst = pair.dst, lbl = pair.lbl;
 						string wordoutput = (string)grm.VocabOut[lbl];
 						// An output beginning with "+ONCE" may be produced only once along a path.
@@ -365,8 +365,7 @@ namespace Allaria {
 			if( epsilon != "<E>" ) SetConstants();
 			sollengths = solpositions = solvariables = soloutputs = null; solnodes = null;
 			Stack stack = new Stack();
-			STrace st0 = new STrace( currentpos, graphname );
-			stack.Push( st0 );
+			stack.Push( new STrace( currentpos, graphname ) );
 			while( stack.Count > 0 ) {
 				STrace trace = (STrace)stack.Pop();
 				State st = (State)grm.States[trace.Statenb];
@@ -509,8 +508,7 @@ namespace Allaria {
 			if( epsilon != "<E>" ) SetConstants();
 			sollengths = solpositions = solvariables = soloutputs = null; solnodes = null;
 			Stack stack = new Stack();
-			STrace st0 = new STrace( currentpos, graphname );
-			stack.Push( st0 );
+			stack.Push( new STrace( currentpos, graphname ) );
 			while( stack.Count > 0 ) {
 				STrace trace = (STrace)stack.Pop();
 				State st = (State)grm.States[trace.Statenb];

@@ -21,7 +21,7 @@ namespace Allaria
 			for (int igraph = 0; igraph < Graphs.Count; igraph++)
 			{
 				Graph g = (Graph)Graphs[igraph];
-				if (g != null && g.Name != null && g.Name != "" && g != null && g.Name == "Main")
+				if (g != null && g.Name != null && g.Name != "" && g.Name == "Main")
 					foundmain = true;
 				g.WholeGrammar = this;
 				ArrayList gvocab = new ArrayList();
@@ -263,7 +263,7 @@ namespace Allaria
 			for (int igraph = 0; igraph < Graphs.Count; igraph++)
 			{
 				Graph g = (Graph)Graphs[igraph];
-				if (g != null && g.Name != null && g.Name != "" && g != null && g.Name == "Main")
+				if (g != null && g.Name != null && g.Name != "" && g.Name == "Main")
 					mgraph = g;
 				g.WholeGrammar = this;
 				ArrayList gvocab = new ArrayList();
@@ -294,7 +294,7 @@ namespace Allaria
 		{
 			// same strings as those in Engine, so that we use the SAME vocab array indices
 			Grammar.epsilon = "<E>";
-			Grammar.lepsilon = new System.Collections.ArrayList();
+			Grammar.lepsilon = new ArrayList();
 			lepsilon.Add(epsilon);
 			lnull = new ArrayList(); lnull.Add(null);
 			l0 = new ArrayList(); l0.Add(0);
@@ -424,7 +424,7 @@ namespace Allaria
 						s[i+k] != '#' && s[i+k] != '=' && s[i+k] != '+' && 
 						s[i+k] != ',' && s[i+k] != '>' &&
 						s[i+k] != '}'; k++);
-					string varn = s.ToString().Substring(i, k);
+					string varn = s.Substring(i, k);
 					if (i+k < s.Length &&s[i+k] == '#')
 						k++;
 					StringBuilder val = GetValue(varn, input, ioutput);
@@ -815,13 +815,9 @@ namespace Allaria
 						newmtr.Statenb = idst;
 						newmtr.Pos = pos + 1;
 						newmtr.Inputs.AddRange(inputs);
-						ArrayList addinput = new ArrayList();
-						addinput.Add(text.Substring(pos, 1));
-						newmtr.Inputs.AddRange(addinput);
+						newmtr.Inputs.Add(text.Substring(pos, 1));
 						newmtr.Outputs.AddRange(outputs);
-						ArrayList addoutput = new ArrayList();
-						addoutput.Add(outputlabel);
-						newmtr.Outputs.AddRange(addoutput);
+						newmtr.Outputs.Add(outputlabel);
 						if (newmtr.Inputs == null || newmtr.Inputs.Count < 1000)
 							stack.Push(newmtr);
 					}
